@@ -145,6 +145,26 @@ namespace TalneRo
                 });
             }
         }
+        // The loaded language's texts; null until LoadLanguageAsync has loaded a file.
+        private static Dictionary<string, string> langStrings;
+        private string currentLang = "cs";
+        private static readonly HttpClient httpClient;
+        // The running download's cancel source, null while nothing is downloading.
+        private System.Threading.CancellationTokenSource _downloadCts;
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern bool WritePrivateProfileString(string section, string key, string value, string filePath);
+
+        /// <summary>
+        /// The loaded language's text for key, else the Czech fallback (also while nothing is
+        /// loaded).
+        /// </summary>
+        public static string T(string key, string fallback)
+        {
+            if (langStrings != null && langStrings.TryGetValue(key, out string text) && !string.IsNullOrEmpty(text)) return text;
+            return fallback;
+        }
+
         private string currentGamePath = "";
         private readonly string iniConfigPath = "TalneRo.ini";
         private readonly string updateConfigUrl = "https://downloads.example/files/files.json";

@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.IO.Compression;
@@ -112,9 +113,7 @@ namespace TalneRo
             // Tracks that share one launcher URL come from the same archive, so they are handled
             // as one pack. Installing or removing any of them affects them all. With no URL, only
             // the clicked track is handled.
-            var relatedTracks = !string.IsNullOrEmpty(sharedUrlLower) 
-                ? trackViewModels.Where(t => t.Files != null && t.Files.Any(f => f.UrlLauncher?.Trim().ToLower() == sharedUrlLower)).ToList()
-                : new List<TrackViewModel> { trackVm };
+            var relatedTracks = GetRelatedTracks(trackVm, sharedUrlLower);
             //==============================================================================================
 
             // Řízení odinstalace a aktualizace
@@ -234,6 +233,22 @@ namespace TalneRo
                 }
             }
 
+            await InstallTrackAsync(trackVm, rbrApiItem, urlLauncher, relatedTracks);
+        }
+
+        /// <summary>
+        /// The tracks installed or removed together with trackVm: those sharing its launcher URL
+        /// (lower case), or trackVm alone without one.
+        /// </summary>
+        private List<TrackViewModel> GetRelatedTracks(TrackViewModel trackVm, string sharedUrlLower)
+        {
+            return !string.IsNullOrEmpty(sharedUrlLower) 
+                ? trackViewModels.Where(t => t.Files != null && t.Files.Any(f => f.UrlLauncher?.Trim().ToLower() == sharedUrlLower)).ToList()
+                : new List<TrackViewModel> { trackVm };
+        }
+
+        private async Task InstallTrackAsync(TrackViewModel trackVm, RbrApiFile rbrApiItem, string urlLauncher, List<TrackViewModel> relatedTracks)
+        {
             // STAŽENÍ INSTALACE==================================================================================
             if (rbrApiItem == null || string.IsNullOrEmpty(urlLauncher))
             {
@@ -376,20 +391,24 @@ namespace TalneRo
                 {
                     // Index 0 is exclusive fullscreen, 1 is windowed, and 2 is a borderless
                     // fullscreen window through the NGP section. Any other index writes nothing.
+                    // ScreenMode is 0 only when windowed.
                     if (cmbWindowMode.SelectedIndex == 0)
                     {
                         WriteIni("Settings", "Fullscreen", "true", exePath);
                         WriteIni("NGP", "fullscreenWindow", "0", exePath);
+                        WriteIni("Settings", "ScreenMode", "1", exePath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 1)
                     {
                         WriteIni("Settings", "Fullscreen", "false", exePath);
                         WriteIni("NGP", "fullscreenWindow", "0", exePath);
+                        WriteIni("Settings", "ScreenMode", "0", exePath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 2)
                     {
                         WriteIni("Settings", "Fullscreen", "false", exePath);
                         WriteIni("NGP", "fullscreenWindow", "1", exePath);
+                        WriteIni("Settings", "ScreenMode", "1", exePath);
                     }
                 }
 

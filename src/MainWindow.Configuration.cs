@@ -70,88 +70,6 @@ namespace TalneRo
             UpdateGraphicsUI();
         }
 
-        private async void BtnSaveGraphics_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                if (this.FindName("CmbRes") is ComboBox cmbRes && cmbRes.SelectedItem is ComboBoxItem resItem)
-                {
-                    string[] resParts = resItem.Content.ToString().Split('x');
-                    string rbriniPath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
-                    WriteIni("Settings", "XRes", resParts[0], rbriniPath, false);
-                    WriteIni("Settings", "YRes", resParts[1], rbriniPath, false);
-                }
-
-                if (this.FindName("CmbWindowMode") is ComboBox cmbWindow)
-                {
-                    string rbriniPath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
-                    
-                    WriteIni("Settings", "Fullscreen", "true", rbriniPath, false);
-                    WriteIni("NGP", "fullscreenWindow", "0", rbriniPath, false);
-
-                    if (cmbWindow.SelectedIndex == 0)
-                    {
-                        WriteIni("Settings", "ScreenMode", "1", rbriniPath, false);
-                    }
-                    else if (cmbWindow.SelectedIndex == 1)
-                    {
-                        WriteIni("Settings", "ScreenMode", "0", rbriniPath, false);
-                        WriteIni("Settings", "Fullscreen", "false", rbriniPath, false);
-                    }
-                    else if (cmbWindow.SelectedIndex == 2)
-                    {
-                        WriteIni("Settings", "ScreenMode", "1", rbriniPath, false);
-                        WriteIni("NGP", "fullscreenWindow", "1", rbriniPath, false);
-                    }
-                }
-
-                if (this.FindName("CmbRenderQuality") is ComboBox cmbRender && cmbRender.SelectedItem is ComboBoxItem renderItem)
-                {
-                    WriteIni("Settings", "RenderQuality", renderItem.Tag.ToString(), Path.Combine(currentGamePath, "RichardBurnsRally.ini"));
-                }
-
-                if (this.FindName("CmbParticleQuality") is ComboBox cmbParticle && cmbParticle.SelectedItem is ComboBoxItem particleItem)
-                {
-                    WriteIni("Settings", "ParticleQuality", particleItem.Tag.ToString(), Path.Combine(currentGamePath, "RichardBurnsRally.ini"));
-                }
-
-                if (this.FindName("ChkReflections") is CheckBox chkReflections)
-                {
-                    WriteIni("Settings", "UseCubicEnvironmentMaps", chkReflections.IsChecked == true ? "true" : "false", Path.Combine(currentGamePath, "RichardBurnsRally.ini"));
-                }
-
-                if (this.FindName("ChkCarShadows") is CheckBox chkCarShadows)
-                {
-                    WriteIni("Settings", "RenderCarShadow", chkCarShadows.IsChecked == true ? "true" : "false", Path.Combine(currentGamePath, "RichardBurnsRally.ini"));
-                }
-
-                if (this.FindName("ChkVsync") is CheckBox chkVsync)
-                {
-                    WriteIni("NGP", "vSyncActive", chkVsync.IsChecked == true ? "1" : "0", Path.Combine(currentGamePath, "RichardBurnsRally.ini"));
-                }
-
-                bool showHud = this.FindName("ChkFpsHud") is CheckBox chkFpsHud && chkFpsHud.IsChecked == true;
-                WriteIni("Graphics", "ShowHUD", showHud ? "true" : "false", Path.GetFullPath(iniConfigPath), false);
-
-                int apiIndex = this.FindName("CmbGraphicsApi") is ComboBox cmbApi ? cmbApi.SelectedIndex : 0;
-                int aaIndex = this.FindName("CmbAntiAliasing") is ComboBox cmbAA ? cmbAA.SelectedIndex : 0;
-                int vulkanIndex = this.FindName("CmbVulkanVersion") is ComboBox cmbVulkan ? cmbVulkan.SelectedIndex : 2;
-                WriteIni("Graphics", "API", apiIndex.ToString(), Path.GetFullPath(iniConfigPath), false);
-                WriteIni("Graphics", "AA", aaIndex.ToString(), Path.GetFullPath(iniConfigPath), false);
-                WriteIni("Graphics", "VulkanVersion", vulkanIndex.ToString(), Path.GetFullPath(iniConfigPath), false);
-
-                await ApplyGraphicsWrapperAsync(apiIndex, aaIndex, vulkanIndex, showHud);
-
-                CustomMessageBox.Show(T("MsgGraphicsSaved", "Grafické nastavení bylo úspěšně uloženo!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
-                
-                if (vulkanIndex < 3) { await LoadRecommendedWrappersAsync(); }
-            }
-            catch (Exception ex)
-            {
-                CustomMessageBox.Show(string.Format(T("TxtGraphicsSaveError", "Chyba při ukládání: {0}"), ex.Message), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-        }
-
         private async Task ApplyGraphicsWrapperAsync(int apiIndex, int aaIndex, int vulkanIndex, bool showHud = false)
         {
             string d3d9Path = Path.Combine(currentGamePath, "d3d9.dll");
@@ -290,6 +208,24 @@ namespace TalneRo
 
                 string snihStr = ReadIni("NGP", "ForceFeedbackSensitivitySnow", rbriniPath, "500");
                 if (double.TryParse(snihStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double snih) && this.FindName("SliderGlobalSnih") is Slider sliderSnih) sliderSnih.Value = snih;
+            }
+        }
+
+        /// <summary>
+        /// Fills the global force feedback sliders and cockpit check boxes from TalneRo.ini
+        /// [Defaults]; an absent key leaves its control as it is.
+        /// </summary>
+        private void LoadGlobalSettingsUI()
+        {
+            string fullIni = Path.GetFullPath(iniConfigPath);
+            foreach (var (key, sliderName) in new[] { ("ffbTarmac", "SliderGlobalAsfalt"), ("ffbGravel", "SliderGlobalSotolina"), ("ffbSnow", "SliderGlobalSnih") })
+            {
+                if (double.TryParse(ReadIni("Defaults", key, fullIni, ""), NumberStyles.Any, CultureInfo.InvariantCulture, out double value) && this.FindName(sliderName) is Slider slider) slider.Value = value;
+            }
+            foreach (var (key, checkBoxName) in new[] { ("showWheel", "ChkGlobalWheel"), ("showWipers", "ChkGlobalWipers"), ("showWindshield", "ChkGlobalWindshield") })
+            {
+                string value = ReadIni("Defaults", key, fullIni, "");
+                if (value != "" && this.FindName(checkBoxName) is CheckBox checkBox) checkBox.IsChecked = value.ToLower() == "true";
             }
         }
 

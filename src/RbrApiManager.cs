@@ -61,6 +61,21 @@ namespace TalneRo
         public int AssignedSlot { get; set; } = -1;
     }
 
+    public class RbrApiFile
+    {
+        [JsonPropertyName("name")] public string Name { get; set; }
+        [JsonPropertyName("author")] public string Author { get; set; }
+        [JsonPropertyName("url_launcher")] public string UrlLauncher { get; set; }
+        [JsonPropertyName("version")] public string Version { get; set; }
+        // Unix seconds.
+        [JsonPropertyName("date")] public long Date { get; set; }
+    }
+
+    // The catalog's "properties" object; no member of it is read yet.
+    public class RbrApiProperties
+    {
+    }
+
     public class RbrApiResponse
     {
         [JsonPropertyName("items")] public List<RbrApiItem> Items { get; set; }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TalneRo
+{
+    public partial class App : Application
+    {
+    }
+}

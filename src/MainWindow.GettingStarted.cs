@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Microsoft.Win32;
+
+namespace TalneRo
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Shows the installed NGP version, looking for the plugin under the names and in the order
+        /// CheckUpdatesAsync uses.
+        /// </summary>
+        private void CheckNgpInstallation()
+        {
+            if (!(FindName("TxtLocalNgpVersion") is TextBlock txtLocal)) return;
+            string dllPath = string.IsNullOrEmpty(currentGamePath) ? null
+                : new[] { "NGP.dll", "physics.dll", "physicsNG.dll" }.Select(n => Path.Combine(currentGamePath, "Plugins", n)).FirstOrDefault(File.Exists);
+            if (dllPath == null)
+            {
+                txtLocal.Text = T("TxtNotInstalled", "Nenainstalováno");
+                return;
+            }
+            try
+            {
+                var versionInfo = FileVersionInfo.GetVersionInfo(dllPath);
+                string rawVer = versionInfo.FileVersion ?? versionInfo.ProductVersion;
+                txtLocal.Text = string.IsNullOrEmpty(rawVer) ? T("VersionUnknown", "nezjištěno") : rawVer.Replace(", ", ".");
+            }
+            catch { txtLocal.Text = T("VersionUnknown", "nezjištěno"); }
+        }
+
+        private void CheckSolvezaInstallation()
+        {
+            bool installed = !string.IsNullOrEmpty(currentGamePath) && File.Exists(Path.Combine(currentGamePath, "Plugins", "SOLVEZA.dll"));
+            SetInstallState("TxtSolvezaStatus", "BtnInstallSolveza", installed);
+        }
+
+        private void CheckPacenoteInstallation()
+        {
+            bool installed = !string.IsNullOrEmpty(currentGamePath) && File.Exists(Path.Combine(currentGamePath, "Plugins", "PaceNote.dll"));
+            SetInstallState("TxtPacenoteStatus", "BtnInstallPacenote", installed);
+        }
+
+        /// <summary>
+        /// DirectX 9 counts as present when d3dx9_43.dll is in the 32-bit system folder, Visual C++
+        /// x86 when its runtime key says Installed = 1.
+        /// </summary>
+        private void CheckSystemRequirements()
+        {
+            bool hasDirectX = File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "d3dx9_43.dll"));
+            SetInstallState("TxtDirectXStatus", "BtnInstallDirectX", hasDirectX);
+
+            string vcKey = Environment.Is64BitOperatingSystem
+                ? @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\x86"
+                : @"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\x86";
+            using (var key = Registry.LocalMachine.OpenSubKey(vcKey))
+            {
+                SetInstallState("TxtVCRedistStatus", "BtnInstallVCRedist", key?.GetValue("Installed") is int installed && installed == 1);
+            }
+        }
+
+        /// <summary>
+        /// An installed component's button turns grey and lets clicks pass through, as the NGP
+        /// button does when its version is current.
+        /// </summary>
+        private void SetInstallState(string statusName, string buttonName, bool installed)
+        {
+            if (FindName(statusName) is TextBlock txtStatus) txtStatus.Text = installed ? T("TxtInstalled", "Nainstalováno") : T("TxtNotInstalled", "Nenainstalováno");
+            if (FindName(buttonName) is Button btn)
+            {
+                btn.Content = installed ? T("BtnInstalled", "Nainstalováno") : T("BtnDownloadInstall", "Stáhnout a nainstalovat");
+                btn.Background = (Brush)new BrushConverter().ConvertFrom(installed ? "#0f172a" : "#10b981");
+                btn.Foreground = installed ? (Brush)new BrushConverter().ConvertFrom("#94a3b8") : Brushes.White;
+                btn.IsHitTestVisible = !installed;
+                btn.Cursor = installed ? System.Windows.Input.Cursors.Arrow : System.Windows.Input.Cursors.Hand;
+            }
+        }
+
+        /// <summary>
+        /// Offers the launcher's new version when files.json names one newer than this build. A
+        /// network failure is silent.
+        /// </summary>
+        private async Task CheckLauncherUpdateAsync()
+        {
+            try
+            {
+                string jsonContent = await httpClient.GetStringAsync(updateConfigUrl);
+                string serverVersion = Regex.Match(jsonContent, "\\\"LauncherVersion\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"").Groups[1].Value;
+                string launcherUrl = Regex.Match(jsonContent, "\\\"LauncherUrl\\\"\\s*:\\s*\\\"([^\\\"]+)\\\"").Groups[1].Value;
+                if (!Version.TryParse(serverVersion, out Version latest) || string.IsNullOrEmpty(launcherUrl)) return;
+                if (latest <= Assembly.GetExecutingAssembly().GetName().Version) return;
+
+                var answer = CustomMessageBox.Show(string.Format(T("MsgLauncherUpdate", "Je k dispozici nová verze launcheru ({0}).\nChceš ji nyní stáhnout?"), serverVersion),
+                    T("TitleUpdateAvailable", "Dostupná aktualizace"), MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (answer == MessageBoxResult.Yes) Process.Start(new ProcessStartInfo(launcherUrl) { UseShellExecute = true });
+            }
+            catch (Exception) { }
+        }
+    }
+}
