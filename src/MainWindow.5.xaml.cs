@@ -149,7 +149,7 @@ namespace TalneRo
                             var firstFile = vm.ApiItem.Files.First(f => !string.IsNullOrEmpty(f.UrlLauncher));
                             // If no version is set, the file date's text is stored instead, so
                             // every installed track still gets a recorded value.
-                            string actualVersion = firstFile.Version ?? firstFile.Date.ToString();
+                            string actualVersion = string.IsNullOrEmpty(firstFile.Version) ? firstFile.Date.ToString() : firstFile.Version;
                             SaveTrackVersion(vm.ApiItem.Id, actualVersion);
                             successCount++;
                         }
