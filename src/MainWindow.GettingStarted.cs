@@ -104,5 +104,70 @@ namespace TalneRo
             }
             catch (Exception) { }
         }
+
+        private async void BtnInstallSolveza_Click(object sender, RoutedEventArgs e)
+        {
+            await InstallPluginPackAsync(solvezaDownloadUrl, "SOLVEZA", () =>
+            {
+                ApplySolvezaNightSettings();
+                CheckSolvezaInstallation();
+            });
+        }
+
+        private async void BtnInstallPacenote_Click(object sender, RoutedEventArgs e)
+        {
+            await InstallPluginPackAsync(pacenoteDownloadUrl, T("TxtPacenotePlugin", "Pacenote plugin"), CheckPacenoteInstallation);
+        }
+
+        /// <summary>
+        /// Downloads a plugin pack and copies it into the game folder as a track pack is copied,
+        /// since it may carry stage entries for tracks.ini, then runs afterInstall.
+        /// </summary>
+        private async Task InstallPluginPackAsync(string url, string title, Action afterInstall)
+        {
+            if (string.IsNullOrEmpty(currentGamePath)) { CustomMessageBox.Show(T("MsgSetPathFirst", "Nastav cestu ke hře!"), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            if (string.IsNullOrEmpty(url)) return;
+
+            string tempArchive = Path.Combine(Path.GetTempPath(), "plugin_" + Guid.NewGuid().ToString().Substring(0, 8) + ".7z");
+            string tempExt = Path.Combine(Path.GetTempPath(), "plugin_ext_" + Guid.NewGuid().ToString().Substring(0, 8));
+
+            try
+            {
+                ShowInlineProgress(T("TxtDownloading", "Stahování: "), title);
+                await DownloadFileWithProgressAsync(url, tempArchive, title);
+                UnblockFile(tempArchive);
+
+                Directory.CreateDirectory(tempExt);
+                ShowExtractingStatus();
+                await ExtractArchiveAsync(tempArchive, tempExt);
+                CopyTrackFilesSafe(tempExt, currentGamePath);
+                UpdateLocalTracksIni(tempExt, currentGamePath);
+
+                afterInstall();
+                CustomMessageBox.Show(string.Format(T("MsgPluginInstalled", "{0} úspěšně nainstalován!"), title), T("TitleDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show(string.Format(T("MsgInstallError", "Chyba instalace:\n{0}"), ex.Message), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                if (File.Exists(tempArchive)) try { File.Delete(tempArchive); } catch { }
+                SafeDeleteDirectory(tempExt);
+                if (FindName("InlineProgressArea") is Border border) border.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        private void BtnOpenSimHub_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo("https://www.simhubdash.com/") { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                CustomMessageBox.Show(string.Format(T("MsgOpenLinkError", "Nelze otevřít odkaz:\n{0}"), ex.Message), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
     }
 }
