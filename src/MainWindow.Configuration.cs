@@ -229,6 +229,27 @@ namespace TalneRo
             }
         }
 
+        private void BtnApplyGlobalVisuals_Click(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrEmpty(currentGamePath))
+            {
+                CustomMessageBox.Show(T("MsgSetPathFirst", "Nejdřív nastav cestu ke hře v záložce Začínáme!"), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            bool showWheel = (this.FindName("ChkGlobalWheel") as CheckBox)?.IsChecked == true;
+            bool showWipers = (this.FindName("ChkGlobalWipers") as CheckBox)?.IsChecked == true;
+            bool showWindshield = (this.FindName("ChkGlobalWindshield") as CheckBox)?.IsChecked == true;
+
+            string fullIni = Path.GetFullPath(iniConfigPath);
+            WriteIni("Defaults", "showWheel", showWheel ? "true" : "false", fullIni);
+            WriteIni("Defaults", "showWipers", showWipers ? "true" : "false", fullIni);
+            WriteIni("Defaults", "showWindshield", showWindshield ? "true" : "false", fullIni);
+
+            new RbrManager(currentGamePath).ApplyCockpitVisibility(showWheel, showWipers, showWindshield);
+            CustomMessageBox.Show(T("MsgGlobalVisualsApplied", "Vizuál kokpitu byl aplikován na všechna auta ve slotech!"), T("TitleDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
         private void BtnSaveGameSettings_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(currentGamePath))
