@@ -553,13 +553,9 @@ namespace TalneRo
             
             string notInstalled = T("TxtNotInstalled", "Nenainstalováno");
             string localVersionFull = notInstalled;
-            string physicsDllPath = Path.Combine(currentGamePath, "Plugins", "NGP.dll");
-            // Plugin file names are tried in order NGP.dll, physics.dll, physicsNG.dll. The first
-            // one that exists is used.
-            if (!File.Exists(physicsDllPath)) physicsDllPath = Path.Combine(currentGamePath, "Plugins", "physics.dll");
-            if (!File.Exists(physicsDllPath)) physicsDllPath = Path.Combine(currentGamePath, "Plugins", "physicsNG.dll");
+            string physicsDllPath = FindNgpDllPath();
 
-            if (File.Exists(physicsDllPath))
+            if (physicsDllPath != null)
             {
                 try 
                 { 

@@ -69,18 +69,7 @@ namespace TalneRo
             var progressArea = FindName("InlineProgressArea") as Border;
             if (progressArea != null) progressArea.Visibility = Visibility.Visible;
 
-            // The source is stored in a field so the cancel button can reach it. The finally block
-            // disposes it and sets it back to null.
-            _downloadCts = new CancellationTokenSource();
-            var token = _downloadCts.Token;
-
-            var cancelBtn = FindName("BtnCancelDownload") as Button;
-            if (cancelBtn != null)
-            {
-                cancelBtn.Visibility = Visibility.Visible;
-                cancelBtn.IsEnabled = true;
-                cancelBtn.Content = T("BtnCancel", "Zrušit");
-            }
+            var token = StartCancellableDownload();
 
             int successCount = 0;
             int archiveIndex = 1;
@@ -183,16 +172,8 @@ namespace TalneRo
             finally
             {
                 // Úklid UI elementů a aktualizace seznamu v GUI
-                var progressAreaFinal = FindName("InlineProgressArea") as Border;
-                if (progressAreaFinal != null) progressAreaFinal.Visibility = Visibility.Collapsed;
-
-                var cBtn = FindName("BtnCancelDownload") as Button;
-                if (cBtn != null) cBtn.Visibility = Visibility.Collapsed;
-
+                EndCancellableDownload();
                 if (sender is Button btn2) btn2.IsEnabled = true;
-                // This clears the field so a later cancel click cannot touch a disposed source.
-                _downloadCts?.Dispose();
-                _downloadCts = null;
 
                 // This runs on success, cancel and error alike, so the installed flags reflect the
                 // versions saved so far.

@@ -269,16 +269,7 @@ namespace TalneRo
 
             // The token is checked after the download, so a cancel that arrives as the download
             // completes still stops the install. The source is disposed and cleared in finally.
-            _downloadCts = new CancellationTokenSource();
-            var token = _downloadCts.Token;
-
-            var btnCancel = FindName("BtnCancelDownload") as Button;
-            if (btnCancel != null)
-            {
-                btnCancel.Visibility = Visibility.Visible;
-                btnCancel.IsEnabled = true;
-                btnCancel.Content = T("BtnCancel", "Zrušit");
-            }
+            var token = StartCancellableDownload();
 
             // A random 8-character suffix keeps concurrent or leftover archives in the temp folder
             // from colliding. finally deletes the archive whatever the outcome.
@@ -309,20 +300,7 @@ namespace TalneRo
                     // First cannot fail here. Every related track matched the shared URL, and in
                     // the single-track case rbrApiItem was checked non-null above.
                     var primaryFile = relPack.ApiItem.Files.First(f => !string.IsNullOrEmpty(f.UrlLauncher));
-                    string exactServerVersion = primaryFile.Version;
-                    string fallbackDate = "";
-                    // Date is taken as Unix seconds. For example, 86400 gives 1970-01-02 00:00
-                    // UTC, and converting to local time can move the shown day. It is used only
-                    // when the server gives no version string.
-                    if (primaryFile.Date > 0)
-                    {
-                        DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                        dt = dt.AddSeconds(primaryFile.Date);
-                        dt = dt.ToLocalTime();
-                        fallbackDate = dt.ToString("yyyy-MM-dd");
-                    }
-                    if (string.IsNullOrEmpty(exactServerVersion) && !string.IsNullOrEmpty(fallbackDate)) exactServerVersion = fallbackDate;
-                    SaveTrackVersion(relPack.ApiItem.Id, exactServerVersion);
+                    SaveTrackVersion(relPack.ApiItem.Id, GetVersionToSave(primaryFile));
                 }
                 
                 Dispatcher.Invoke(() => CustomMessageBox.Show(T("MsgTracksProcessed", "Vše úspěšně zpracováno!"), T("MsgDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Information));
@@ -340,20 +318,33 @@ namespace TalneRo
             finally
             {
                 if (File.Exists(archivePath)) { try { File.Delete(archivePath); } catch {} }
-
-                var progressAreaFinally = FindName("InlineProgressArea") as Border;
-                if (progressAreaFinally != null) progressAreaFinally.Visibility = Visibility.Collapsed;
-                
-                var btnCancelF = FindName("BtnCancelDownload") as Button;
-                if (btnCancelF != null) btnCancelF.Visibility = Visibility.Collapsed;
-
-                _downloadCts?.Dispose();
-                _downloadCts = null;
+                EndCancellableDownload();
 
                 // The reload runs after success, cancel or failure, so the cards always match what
                 // is on disk.
                 LoadTracksData();
             }
+        }
+
+        /// <summary>
+        /// The version saved for an installed file: its version string, else its date.
+        /// </summary>
+        private string GetVersionToSave(RbrApiFile primaryFile)
+        {
+            string exactServerVersion = primaryFile.Version;
+            string fallbackDate = "";
+            // Date is taken as Unix seconds. For example, 86400 gives 1970-01-02 00:00
+            // UTC, and converting to local time can move the shown day. It is used only
+            // when the server gives no version string.
+            if (primaryFile.Date > 0)
+            {
+                DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                dt = dt.AddSeconds(primaryFile.Date);
+                dt = dt.ToLocalTime();
+                fallbackDate = dt.ToString("yyyy-MM-dd");
+            }
+            if (string.IsNullOrEmpty(exactServerVersion) && !string.IsNullOrEmpty(fallbackDate)) exactServerVersion = fallbackDate;
+            return exactServerVersion;
         }
 
         private async void BtnSaveGraphics_Click(object? sender, RoutedEventArgs e)

@@ -53,6 +53,35 @@ namespace TalneRo
         }
 
         /// <summary>
+        /// Creates the cancel source and shows the cancel button. The source is stored in a field
+        /// so the cancel button can reach it; EndCancellableDownload disposes it and sets it back
+        /// to null.
+        /// </summary>
+        private CancellationToken StartCancellableDownload()
+        {
+            _downloadCts = new CancellationTokenSource();
+            if (FindName("BtnCancelDownload") is Button btnCancel)
+            {
+                btnCancel.Visibility = Visibility.Visible;
+                btnCancel.IsEnabled = true;
+                btnCancel.Content = T("BtnCancel", "Zrušit");
+            }
+            return _downloadCts.Token;
+        }
+
+        /// <summary>
+        /// Hides the progress area and the cancel button and disposes the cancel source. The field
+        /// is cleared so a later cancel click cannot touch a disposed source.
+        /// </summary>
+        private void EndCancellableDownload()
+        {
+            if (FindName("InlineProgressArea") is Border area) area.Visibility = Visibility.Collapsed;
+            if (FindName("BtnCancelDownload") is Button btnCancel) btnCancel.Visibility = Visibility.Collapsed;
+            _downloadCts?.Dispose();
+            _downloadCts = null;
+        }
+
+        /// <summary>
         /// Removes the Zone.Identifier stream Windows adds to downloaded files.
         /// </summary>
         private void UnblockFile(string path)

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -117,14 +116,7 @@ namespace TalneRo
             }
 
             ShowInlineProgress(car.UpdateAvailable ? T("TxtUpdating", "Aktualizace: ") : T("TxtDownloading", "Stahování: "), car.DisplayName);
-            _downloadCts = new CancellationTokenSource();
-            var token = _downloadCts.Token;
-            if (FindName("BtnCancelDownload") is Button btnCancel)
-            {
-                btnCancel.Visibility = Visibility.Visible;
-                btnCancel.IsEnabled = true;
-                btnCancel.Content = T("BtnCancel", "Zrušit");
-            }
+            var token = StartCancellableDownload();
 
             string archivePath = Path.Combine(Path.GetTempPath(), "carpack_" + Guid.NewGuid().ToString().Substring(0, 8) + ".7z");
             string tempExtractPath = Path.Combine(Path.GetTempPath(), "RBR_Car_API_" + Guid.NewGuid().ToString().Substring(0, 8));
@@ -144,11 +136,7 @@ namespace TalneRo
                     InstallCarFiles(tempExtractPath);
                 }
 
-                // The version is the first file's, else its date, as a track install saves it.
-                var primaryFile = files[0];
-                string version = primaryFile.Version;
-                if (string.IsNullOrEmpty(version) && primaryFile.Date > 0) version = DateTimeOffset.FromUnixTimeSeconds(primaryFile.Date).LocalDateTime.ToString("yyyy-MM-dd");
-                WriteIni("Cars", car.Id.ToString(), version ?? "", VersionsIniPath);
+                WriteIni("Cars", car.Id.ToString(), GetVersionToSave(files[0]) ?? "", VersionsIniPath);
 
                 RefreshCarsData();
                 RefreshNgpInstallation();
@@ -166,10 +154,7 @@ namespace TalneRo
             {
                 if (File.Exists(archivePath)) { try { File.Delete(archivePath); } catch { } }
                 SafeDeleteDirectory(tempExtractPath);
-                if (FindName("InlineProgressArea") is Border area) area.Visibility = Visibility.Collapsed;
-                if (FindName("BtnCancelDownload") is Button btnCancelF) btnCancelF.Visibility = Visibility.Collapsed;
-                _downloadCts?.Dispose();
-                _downloadCts = null;
+                EndCancellableDownload();
                 RefreshCarsData();
             }
         }

@@ -15,14 +15,22 @@ namespace TalneRo
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Shows the installed NGP version, looking for the plugin under the names and in the order
-        /// CheckUpdatesAsync uses.
+        /// The installed NGP plugin's path, or null. Plugin file names are tried in order NGP.dll,
+        /// physics.dll, physicsNG.dll. The first one that exists is used.
+        /// </summary>
+        private string FindNgpDllPath()
+        {
+            if (string.IsNullOrEmpty(currentGamePath)) return null;
+            return new[] { "NGP.dll", "physics.dll", "physicsNG.dll" }.Select(n => Path.Combine(currentGamePath, "Plugins", n)).FirstOrDefault(File.Exists);
+        }
+
+        /// <summary>
+        /// Shows the installed NGP version.
         /// </summary>
         private void CheckNgpInstallation()
         {
             if (!(FindName("TxtLocalNgpVersion") is TextBlock txtLocal)) return;
-            string dllPath = string.IsNullOrEmpty(currentGamePath) ? null
-                : new[] { "NGP.dll", "physics.dll", "physicsNG.dll" }.Select(n => Path.Combine(currentGamePath, "Plugins", n)).FirstOrDefault(File.Exists);
+            string dllPath = FindNgpDllPath();
             if (dllPath == null)
             {
                 txtLocal.Text = T("TxtNotInstalled", "Nenainstalováno");
