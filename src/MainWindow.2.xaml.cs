@@ -204,6 +204,8 @@ namespace TalneRo
         {
             // The language must load before anything calls T for UI text. The update check is not
             // awaited and runs alongside the rest of startup.
+            // LoadLanguageAsync creates the ini on a first start, so whether it existed is taken first.
+            bool iniExisted = File.Exists(System.IO.Path.GetFullPath(iniConfigPath));
             await LoadLanguageAsync();
             CheckLauncherUpdateAsync();
             var apiCombo = this.FindName("CmbGraphicsApi") as ComboBox;
@@ -212,7 +214,7 @@ namespace TalneRo
             string iniPath = System.IO.Path.GetFullPath(iniConfigPath);
             // An existing ini wins even if its GamePath is empty; the default folder is only
             // probed when no ini exists.
-            if (File.Exists(iniPath))
+            if (iniExisted)
                 currentGamePath = ReadIni("General", "GamePath", iniPath, "");
             else if (System.IO.Directory.Exists(@"C:\Games\RBR\"))
                 currentGamePath = @"C:\Games\RBR\";

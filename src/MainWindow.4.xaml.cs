@@ -195,7 +195,7 @@ UseFog = true".TrimStart();
                             string targetEntry = "Physics/" + Path.GetFileName(filePath);
                             
                             var existingEntries = mainZip.Entries.Where(x => {
-                                string norm = x.FullName.TrimStart('/', '\\').Replace('/', '\\');
+                                string norm = x.FullName.TrimStart('/', '\\').Replace('\\', '/');
                                 return norm.Equals(targetEntry, StringComparison.OrdinalIgnoreCase) || norm.Equals(Path.GetFileName(filePath), StringComparison.OrdinalIgnoreCase);
                             }).ToList();
                             
