@@ -204,7 +204,6 @@ namespace TalneRo
         {
             // The language must load before anything calls T for UI text. The update check is not
             // awaited and runs alongside the rest of startup.
-            // LoadLanguageAsync creates the ini on a first start, so whether it existed is taken first.
             bool iniExisted = File.Exists(System.IO.Path.GetFullPath(iniConfigPath));
             await LoadLanguageAsync();
             CheckLauncherUpdateAsync();
@@ -213,7 +212,7 @@ namespace TalneRo
 
             string iniPath = System.IO.Path.GetFullPath(iniConfigPath);
             // An existing ini wins even if its GamePath is empty; the default folder is only
-            // probed when no ini exists.
+            // probed when no ini existed before LoadLanguageAsync wrote one.
             if (iniExisted)
                 currentGamePath = ReadIni("General", "GamePath", iniPath, "");
             else if (System.IO.Directory.Exists(@"C:\Games\RBR\"))
