@@ -501,16 +501,8 @@ namespace TalneRo
             // with a MidValue makes the whole upgrade three-state.
             bool isThreeState = upgrade.Targets.Any(t => t.MidValue != null);
 
-            // WPF advances a three-state ToggleButton before Click fires, so this remaps the state
-            // it reached to give the order off, on, mid, off: on becomes mid, off becomes on, mid
-            // becomes off.
-            if (isThreeState)
-            {
-                if (btn.IsChecked == true) btn.IsChecked = null;
-                else if (btn.IsChecked == false) btn.IsChecked = true;
-                else if (btn.IsChecked == null) btn.IsChecked = false;
-            }
-
+            // WPF advances a three-state ToggleButton before Click fires, in the order off, on,
+            // mid, off, so the state it reached is the one to write.
             var state = btn.IsChecked;
 
             foreach (var target in upgrade.Targets)

@@ -43,11 +43,11 @@ namespace TalneRo
             string strS = Math.Round(valS).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             // 1. Zapíšeme se do hlavního souboru hry a do lokálního workspace
-            WriteIni("NGP", "ForceFeedbackSensitivityTarmac", strA, settingsPath);
+            bool saved = WriteIni("NGP", "ForceFeedbackSensitivityTarmac", strA, settingsPath);
             // The global keys are written before the per-slot keys below, so the file holds the
             // new defaults even for slots that later take a saved per-car value.
-            WriteIni("NGP", "ForceFeedbackSensitivityGravel", strG, settingsPath);
-            WriteIni("NGP", "ForceFeedbackSensitivitySnow", strS, settingsPath);
+            saved &= WriteIni("NGP", "ForceFeedbackSensitivityGravel", strG, settingsPath);
+            saved &= WriteIni("NGP", "ForceFeedbackSensitivitySnow", strS, settingsPath);
 
             WriteIni("Defaults", "ffbTarmac", strA, localWorkspacePath);
             WriteIni("Defaults", "ffbGravel", strG, localWorkspacePath);
@@ -84,10 +84,12 @@ namespace TalneRo
 
                 // Slot keys run from _Car0 to _Car7, which assumes activeSlotCars has at least
                 // eight entries.
-                WriteIni("NGP", $"ForceFeedbackSensitivityTarmac_Car{i}", applyA, settingsPath);
-                WriteIni("NGP", $"ForceFeedbackSensitivityGravel_Car{i}", applyG, settingsPath);
-                WriteIni("NGP", $"ForceFeedbackSensitivitySnow_Car{i}", applyS, settingsPath);
+                saved &= WriteIni("NGP", $"ForceFeedbackSensitivityTarmac_Car{i}", applyA, settingsPath);
+                saved &= WriteIni("NGP", $"ForceFeedbackSensitivityGravel_Car{i}", applyG, settingsPath);
+                saved &= WriteIni("NGP", $"ForceFeedbackSensitivitySnow_Car{i}", applyS, settingsPath);
             }
+
+            if (!saved) { CustomMessageBox.Show(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), settingsPath), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error); return; }
 
             CustomMessageBox.Show(T("MsgGlobalFFBSaved", "Výchozí Force Feedback uložen a aplikován na všechny sloty, uložená auta zůstávají beze změny!"), T("TitleDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -135,10 +137,10 @@ namespace TalneRo
 
         /// <summary>
         /// Replaces the first matching key in the section, or inserts it. Creates the folder, the
-        /// file and the section when they are missing. Any failure is swallowed, so callers get no
-        /// error.
+        /// file and the section when they are missing. Any failure is swallowed and returns false,
+        /// so a caller that reports success checks the result.
         /// </summary>
-        private void WriteIni(string section, string key, string value, string path, bool useSpaces = false)
+        private bool WriteIni(string section, string key, string value, string path, bool useSpaces = false)
         {
             try
             {
@@ -231,8 +233,9 @@ namespace TalneRo
                 }
 
                 File.WriteAllLines(path, lines, System.Text.Encoding.Default);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         private void SetComboBoxByText(ComboBox cmb, string text)
@@ -508,8 +511,7 @@ namespace TalneRo
 
             try
             {
-                WriteIni("SOLVEZASettings", "AutoLoginName", pName, iniPath);
-                WriteIni("SOLVEZASettings", "AutoLoginPassword", pPass, iniPath);
+                if (!WriteIni("SOLVEZASettings", "AutoLoginName", pName, iniPath) || !WriteIni("SOLVEZASettings", "AutoLoginPassword", pPass, iniPath)) throw new IOException(iniPath);
                 CustomMessageBox.Show(T("MsgCredentialsSaved", "Přihlašovací údaje uloženy!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex) { CustomMessageBox.Show(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), ex.Message), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error); }

@@ -105,7 +105,7 @@ UseFog = true".TrimStart();
                               ?? Directory.GetFiles(tempExt, "physics.dll", SearchOption.AllDirectories).FirstOrDefault()
                               ?? Directory.GetFiles(tempExt, "physicsNG.dll", SearchOption.AllDirectories).FirstOrDefault();
 
-            if (foundNgpDll != null)
+            if (foundNgpDll != null && Path.GetDirectoryName(foundNgpDll).Length > tempExt.Length)
             {
                 extractSourceDir = Path.GetDirectoryName(Path.GetDirectoryName(foundNgpDll));
             }

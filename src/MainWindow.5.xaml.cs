@@ -73,6 +73,7 @@ namespace TalneRo
 
             int successCount = 0;
             int archiveIndex = 1;
+            var failedArchives = new System.Collections.Generic.List<string>();
 
             try
             {
@@ -98,10 +99,11 @@ namespace TalneRo
 
                     // Jedinečný dočasný soubor pro stahovaný archiv
                     string tempArchive = Path.Combine(Path.GetTempPath(), "trackpack_" + Guid.NewGuid().ToString().Substring(0, 8) + ".7z");
+                    string tempExtractDir = Path.Combine(Path.GetTempPath(), "RBR_Track_API_" + Guid.NewGuid().ToString().Substring(0, 8));
 
                     // A failure in one archive only skips that group and leaves its tracks
-                    // uncounted. Cancellation is rethrown so the outer handler ends the whole
-                    // loop.
+                    // uncounted; the final message lists the archive and the reason. Cancellation
+                    // is rethrown so the outer handler ends the whole loop.
                     try
                     {
                         // Stažení s progress trackerem
@@ -113,7 +115,6 @@ namespace TalneRo
                         // Odblokování a izolované rozbalení
                         UnblockFile(tempArchive);
 
-                        string tempExtractDir = Path.Combine(Path.GetTempPath(), "RBR_Track_API_" + Guid.NewGuid().ToString().Substring(0, 8));
                         Directory.CreateDirectory(tempExtractDir);
 
                         // Aktualizace textu stavu rozbalování a zápisu
@@ -147,21 +148,23 @@ namespace TalneRo
                         SafeDeleteDirectory(tempExtractDir);
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         // Chyba při stahování nebo extrakci - v hromadném stahování nepřerušujeme chod celého cyklu
+                        failedArchives.Add(packInfo + ": " + ex.Message);
                     }
                     finally
                     {
                         // SAFETY: Okamžité smazání 7z archivu po zpracování nebo chybě
                         if (File.Exists(tempArchive)) { try { File.Delete(tempArchive); } catch { } }
+                        SafeDeleteDirectory(tempExtractDir);
                     }
                     // This is incremented even when an archive fails, so the shown "n/total"
                     // position stays in step with the loop.
                     archiveIndex++;
                 }
 
-                CustomMessageBox.Show(string.Format(T("MsgBulkDownloadFinished", "Hromadné stahování dokončeno!\nÚspěšně nainstalováno tratí: {0} z {1}."), successCount, missingTracks.Count),
+                CustomMessageBox.Show(string.Format(T("MsgBulkDownloadFinished", "Hromadné stahování dokončeno!\nÚspěšně nainstalováno tratí: {0} z {1}."), successCount, missingTracks.Count) + (failedArchives.Count > 0 ? "\n\n" + string.Join("\n", failedArchives) : ""),
                                       T("TitleDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (OperationCanceledException)

@@ -153,8 +153,8 @@ namespace TalneRo
                     string localTracksIniPath = Path.Combine(mapsPath, "tracks.ini");
 
                     // The ini is read once, every related section is removed in memory, and the
-                    // file is written once after the loop. If the file is missing or empty,
-                    // nothing is written back.
+                    // file is written once after the loop. If the file is missing, nothing is
+                    // written back.
                     string iniContent = File.Exists(localTracksIniPath) ? File.ReadAllText(localTracksIniPath, Encoding.Default) : "";
 
                     foreach (var relPack in relatedTracks)
@@ -212,9 +212,8 @@ namespace TalneRo
                         SaveTrackVersion(relPack.ApiItem.Id, "");
                     }
 
-                    // If removing the sections leaves nothing, the file is not rewritten, so it
-                    // keeps its old content.
-                    if (!string.IsNullOrEmpty(iniContent))
+                    // If removing the sections leaves nothing, the file is written empty.
+                    if (File.Exists(localTracksIniPath))
                     {
                         iniContent = SortTracksIniContent(iniContent);
                         File.WriteAllText(localTracksIniPath, CleanIniFormatting(iniContent), Encoding.Default);
@@ -289,8 +288,8 @@ namespace TalneRo
                 await ExtractArchiveAsync(archivePath, tempExtractPath);
                 
                 // Files are copied before tracks.ini is merged, so the ini never lists a stage
-                // whose files were not copied. The temp folder is removed only after both steps
-                // finish.
+                // whose files were not copied. The temp folder is removed after both steps
+                // finish, and again in finally if a step fails.
                 CopyTrackFilesSafe(tempExtractPath, currentGamePath);
                 UpdateLocalTracksIni(tempExtractPath, currentGamePath);
                 SafeDeleteDirectory(tempExtractPath);
@@ -307,8 +306,8 @@ namespace TalneRo
             }
             catch (OperationCanceledException) 
             {
-                // Files already copied before the cancel stay in place. Only the archive is
-                // cleaned up.
+                // Files already copied before the cancel stay in place. Only the archive and the
+                // temp folder are cleaned up.
                 CustomMessageBox.Show(T("MsgDownloadCanceled", "Stahování bylo zrušeno. Dokončené tratě jsou nainstalované."), T("TitleCanceled", "Zrušeno"), MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception ex) 
@@ -318,6 +317,7 @@ namespace TalneRo
             finally
             {
                 if (File.Exists(archivePath)) { try { File.Delete(archivePath); } catch {} }
+                SafeDeleteDirectory(tempExtractPath);
                 EndCancellableDownload();
 
                 // The reload runs after success, cancel or failure, so the cards always match what
@@ -364,6 +364,7 @@ namespace TalneRo
             }
             try
             {
+                bool saved = true;
                 var cmbRes = FindName("CmbRes") as ComboBox;
                 if (cmbRes != null && cmbRes.SelectedItem is ComboBoxItem resSel)
                 {
@@ -372,8 +373,8 @@ namespace TalneRo
                     var parts = resSel.Content.ToString()?.Split('x');
                     if (parts != null && parts.Length == 2)
                     {
-                        WriteIni("Settings", "XRes", parts[0], exePath);
-                        WriteIni("Settings", "YRes", parts[1], exePath);
+                        saved &= WriteIni("Settings", "XRes", parts[0], exePath);
+                        saved &= WriteIni("Settings", "YRes", parts[1], exePath);
                     }
                 }
 
@@ -385,27 +386,27 @@ namespace TalneRo
                     // ScreenMode is 0 only when windowed.
                     if (cmbWindowMode.SelectedIndex == 0)
                     {
-                        WriteIni("Settings", "Fullscreen", "true", exePath);
-                        WriteIni("NGP", "fullscreenWindow", "0", exePath);
-                        WriteIni("Settings", "ScreenMode", "1", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "true", exePath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "0", exePath);
+                        saved &= WriteIni("Settings", "ScreenMode", "1", exePath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 1)
                     {
-                        WriteIni("Settings", "Fullscreen", "false", exePath);
-                        WriteIni("NGP", "fullscreenWindow", "0", exePath);
-                        WriteIni("Settings", "ScreenMode", "0", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "false", exePath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "0", exePath);
+                        saved &= WriteIni("Settings", "ScreenMode", "0", exePath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 2)
                     {
-                        WriteIni("Settings", "Fullscreen", "false", exePath);
-                        WriteIni("NGP", "fullscreenWindow", "1", exePath);
-                        WriteIni("Settings", "ScreenMode", "1", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "false", exePath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "1", exePath);
+                        saved &= WriteIni("Settings", "ScreenMode", "1", exePath);
                     }
                 }
 
                 var cmbRenderQuality = FindName("CmbRenderQuality") as ComboBox;
                 if (cmbRenderQuality != null)
-                    WriteIni("Settings", "RenderQuality", cmbRenderQuality.SelectedIndex == 1 ? "low" : "high", exePath);
+                    saved &= WriteIni("Settings", "RenderQuality", cmbRenderQuality.SelectedIndex == 1 ? "low" : "high", exePath);
 
                 var cmbParticleQuality = FindName("CmbParticleQuality") as ComboBox;
                 if (cmbParticleQuality != null)
@@ -414,16 +415,16 @@ namespace TalneRo
                     // Index 1 is low, 2 is off, and anything else is high.
                     if (cmbParticleQuality.SelectedIndex == 1) val = "low";
                     else if (cmbParticleQuality.SelectedIndex == 2) val = "off";
-                    WriteIni("Settings", "ParticleQuality", val, exePath);
+                    saved &= WriteIni("Settings", "ParticleQuality", val, exePath);
                 }
 
                 var chkReflections = FindName("ChkReflections") as CheckBox;
                 if (chkReflections != null)
-                    WriteIni("Settings", "UseCubicEnvironmentMaps", chkReflections.IsChecked == true ? "true" : "false", exePath);
+                    saved &= WriteIni("Settings", "UseCubicEnvironmentMaps", chkReflections.IsChecked == true ? "true" : "false", exePath);
 
                 var chkCarShadows = FindName("ChkCarShadows") as CheckBox;
                 if (chkCarShadows != null)
-                    WriteIni("Settings", "RenderCarShadow", chkCarShadows.IsChecked == true ? "true" : "false", exePath);
+                    saved &= WriteIni("Settings", "RenderCarShadow", chkCarShadows.IsChecked == true ? "true" : "false", exePath);
 
                 // A missing combo box counts as index 0, so the wrapper is still applied with
                 // defaults.
@@ -438,11 +439,11 @@ namespace TalneRo
                 bool showSoftwareFps = (selectedApi == 0) && showHud;
 
                 // Audio values are forced on every save, whatever the user picked elsewhere.
-                WriteIni("Settings", "UseSoftwareAudio", "true", exePath);
-                WriteIni("Settings", "UseEAX", "false", exePath);
-                WriteIni("Settings", "ShowFPS", showSoftwareFps ? "true" : "false", exePath);
+                saved &= WriteIni("Settings", "UseSoftwareAudio", "true", exePath);
+                saved &= WriteIni("Settings", "UseEAX", "false", exePath);
+                saved &= WriteIni("Settings", "ShowFPS", showSoftwareFps ? "true" : "false", exePath);
 
-                WriteIni("NGP", "vSyncActive", vSyncVal ? "1" : "0", exePath);
+                saved &= WriteIni("NGP", "vSyncActive", vSyncVal ? "1" : "0", exePath);
 
                 // These choices go to the launcher's own ini, not the game's, so the dialog can
                 // show them again later.
@@ -456,6 +457,7 @@ namespace TalneRo
                 // changes stay saved and only the error is shown.
                 await ApplyGraphicsWrapperAsync(selectedApi, selectedAa, selectedVulkanVersion, showHud);
 
+                if (!saved) throw new IOException(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), exePath));
                 CustomMessageBox.Show(T("MsgGraphicsSaved", "Nastavení grafiky bylo úspěšně uloženo!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)

@@ -291,17 +291,18 @@ namespace TalneRo
                 string fovStr = fov.ToString("0.000000", CultureInfo.InvariantCulture);
                 WriteIni("GameSettings", "FOV", fovStr, fullIni, false);
 
+                bool saved = true;
                 if (File.Exists(rbriniPath))
                 {
-                    WriteIni("Settings", "RunIntro", skipIntro ? "false" : "true", rbriniPath, false);
-                    WriteIni("NGP", "udpTelemetry", telemetry ? "1" : "0", rbriniPath, false);
+                    saved &= WriteIni("Settings", "RunIntro", skipIntro ? "false" : "true", rbriniPath, false);
+                    saved &= WriteIni("NGP", "udpTelemetry", telemetry ? "1" : "0", rbriniPath, false);
                     
                     var endpointsList = new List<string>();
                     if (!string.IsNullOrEmpty(ip1) && !string.IsNullOrEmpty(port1)) endpointsList.Add($"{ip1}:{port1}");
                     if (!string.IsNullOrEmpty(ip2) && !string.IsNullOrEmpty(port2)) endpointsList.Add($"{ip2}:{port2}");
                     string endpoints = endpointsList.Count > 0 ? string.Join(",", endpointsList) : "127.0.0.1:6776";
                     
-                    WriteIni("NGP", "udpTelemetryEndpoints", endpoints, rbriniPath, false);
+                    saved &= WriteIni("NGP", "udpTelemetryEndpoints", endpoints, rbriniPath, false);
                 }
 
                 for (int i = 0; i < 8; i++)
@@ -323,6 +324,7 @@ namespace TalneRo
                     }
                 }
 
+                if (!saved) throw new IOException(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), rbriniPath));
                 CustomMessageBox.Show(T("MsgGameSettingsSaved", "Nastavení hry a ovládání bylo úspěšně uloženo!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)

@@ -357,12 +357,15 @@ namespace TalneRo
 
             string savedCarsPath = Path.Combine(currentGamePath, "TalneRo", "savedCars.ini");
             string settingsPath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
+            bool saved = true;
             foreach (var ffb in CarFfbSurfaces)
             {
                 string value = Math.Round((FindName(ffb.CarSlider) as Slider)?.Value ?? 500).ToString(CultureInfo.InvariantCulture);
                 if (currentOpenedCarIdKey != "") WriteIni("Car_" + currentOpenedCarIdKey, "forcefeedbacksensitivity" + ffb.Surface.ToLower(), value, savedCarsPath);
-                WriteIni("NGP", $"ForceFeedbackSensitivity{ffb.Surface}_Car{currentSlotIndex}", value, settingsPath);
+                saved &= WriteIni("NGP", $"ForceFeedbackSensitivity{ffb.Surface}_Car{currentSlotIndex}", value, settingsPath);
             }
+
+            if (!saved) { CustomMessageBox.Show(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), settingsPath), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error); return; }
 
             CustomMessageBox.Show(T("MsgCarSettingsSaved", "Nastavení auta bylo uloženo!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
