@@ -27,14 +27,12 @@ namespace TalneRo
 
             string settingsPath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
             string savedCarsPath = Path.Combine(currentGamePath, "TalneRo", "savedCars.ini");
-            string localWorkspacePath = Path.GetFullPath(iniConfigPath);
+            string fullIni = Path.GetFullPath(iniConfigPath);
 
             // If a slider cannot be found, 500 is used so every surface still gets a value.
             double valA = (FindName("SliderGlobalAsfalt") as Slider)?.Value ?? 500;
             double valG = (FindName("SliderGlobalSotolina") as Slider)?.Value ?? 500;
-            
-            Slider? topSliderS = FindName("SliderGlobalSnih") as Slider;
-            double valS = topSliderS != null ? topSliderS.Value : 500;
+            double valS = (FindName("SliderGlobalSnih") as Slider)?.Value ?? 500;
 
             // Math.Round rounds halves to even, so 500.5 is written as "500" and 501.5 as "502".
             // The invariant culture keeps the text free of locale-specific separators.
@@ -49,9 +47,9 @@ namespace TalneRo
             saved &= WriteIni("NGP", "ForceFeedbackSensitivityGravel", strG, settingsPath);
             saved &= WriteIni("NGP", "ForceFeedbackSensitivitySnow", strS, settingsPath);
 
-            WriteIni("Defaults", "ffbTarmac", strA, localWorkspacePath);
-            WriteIni("Defaults", "ffbGravel", strG, localWorkspacePath);
-            WriteIni("Defaults", "ffbSnow", strS, localWorkspacePath);
+            WriteIni("Defaults", "ffbTarmac", strA, fullIni);
+            WriteIni("Defaults", "ffbGravel", strG, fullIni);
+            WriteIni("Defaults", "ffbSnow", strS, fullIni);
 
             // 2. Aplikujeme výchozí FFB na všechny sloty, auta s uloženým nastavením si ponechají své hodnoty
             for (int i = 0; i < 8; i++)

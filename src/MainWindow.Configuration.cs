@@ -47,23 +47,23 @@ namespace TalneRo
             if (chkReflections != null) chkReflections.IsChecked = ReadIni("Settings", "UseCubicEnvironmentMaps", rbriniPath, "false").ToLower() == "true";
             var chkCarShadows = this.FindName("ChkCarShadows") as CheckBox;
             if (chkCarShadows != null) chkCarShadows.IsChecked = ReadIni("Settings", "RenderCarShadow", rbriniPath, "false").ToLower() == "true";
-            string iniConfigPath = Path.GetFullPath(this.iniConfigPath);
+            string fullIni = Path.GetFullPath(iniConfigPath);
             var chkFpsHud = this.FindName("ChkFpsHud") as CheckBox;
-            if (chkFpsHud != null) chkFpsHud.IsChecked = ReadIni("Graphics", "ShowHUD", iniConfigPath, "false").ToLower() == "true";
+            if (chkFpsHud != null) chkFpsHud.IsChecked = ReadIni("Graphics", "ShowHUD", fullIni, "false").ToLower() == "true";
             var chkVsync = this.FindName("ChkVsync") as CheckBox;
             if (chkVsync != null) chkVsync.IsChecked = ReadIni("NGP", "vSyncActive", rbriniPath, "0") == "1";
             var cmbApi = this.FindName("CmbGraphicsApi") as ComboBox;
-            if (cmbApi != null && int.TryParse(ReadIni("Graphics", "API", iniConfigPath, "0"), out int savedApi))
+            if (cmbApi != null && int.TryParse(ReadIni("Graphics", "API", fullIni, "0"), out int savedApi))
             {
                 if (savedApi < cmbApi.Items.Count) cmbApi.SelectedIndex = savedApi;
             }
             var cmbAA = this.FindName("CmbAntiAliasing") as ComboBox;
-            if (cmbAA != null && int.TryParse(ReadIni("Graphics", "AA", iniConfigPath, "0"), out int savedAa))
+            if (cmbAA != null && int.TryParse(ReadIni("Graphics", "AA", fullIni, "0"), out int savedAa))
             {
                 if (savedAa < cmbAA.Items.Count) cmbAA.SelectedIndex = savedAa;
             }
             var cmbVulkan = this.FindName("CmbVulkanVersion") as ComboBox;
-            if (cmbVulkan != null && int.TryParse(ReadIni("Graphics", "VulkanVersion", iniConfigPath, "2"), out int savedVk))
+            if (cmbVulkan != null && int.TryParse(ReadIni("Graphics", "VulkanVersion", fullIni, "2"), out int savedVk))
             {
                 if (savedVk < cmbVulkan.Items.Count) cmbVulkan.SelectedIndex = savedVk;
             }
@@ -317,8 +317,8 @@ namespace TalneRo
                             string iniFile = GetCsvValue(matchedEntry, "inifile");
                             if (!string.IsNullOrEmpty(folder) && !string.IsNullOrEmpty(iniFile))
                             {
-                                string physicsIniPath = Path.Combine(currentGamePath, "Cars", folder, iniFile + ".ini");
-                                if (File.Exists(physicsIniPath)) WriteIni("Cam_internal", "FOV", fovStr, physicsIniPath, true);
+                                string carIniPath = Path.Combine(currentGamePath, "Cars", folder, iniFile + ".ini");
+                                if (File.Exists(carIniPath)) WriteIni("Cam_internal", "FOV", fovStr, carIniPath, true);
                             }
                         }
                     }

@@ -126,7 +126,7 @@ namespace TalneRo
             return Directory.Exists(pluginsDir) ? Directory.GetFiles(pluginsDir, "*.dll").Length : 0;
         }
 
-        private void UpdateUI(int count)
+        private void ShowPluginCount(int count)
         {
             if (FindName("TxtProgressStatus") is TextBlock txtStatus) txtStatus.Text = string.Format(T("TxtPluginsFound", "Nalezeno pluginů: {0}"), count);
         }

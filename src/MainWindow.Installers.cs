@@ -94,7 +94,7 @@ UseFog = true".TrimStart();
             // Natychmiastowe odblokowanie pobranego archiwum
             UnblockFile(tempZip);
 
-            Dispatcher.Invoke(() => UpdateUI(CountLocalMods()));
+            Dispatcher.Invoke(() => ShowPluginCount(CountLocalMods()));
             CheckSolvezaInstallation();
 
             Directory.CreateDirectory(tempExt);
@@ -137,19 +137,19 @@ UseFog = true".TrimStart();
                 if (File.Exists(fullPath)) File.Delete(fullPath);
             }
 
-            string tempPhysicsLsp = null;
+            string physicsLspDir = null;
             string foundLspInArchive = Directory.GetFiles(extractSourceDir, "physics.lsp", SearchOption.AllDirectories).FirstOrDefault();
             if (foundLspInArchive != null)
             {
-                tempPhysicsLsp = Path.GetDirectoryName(foundLspInArchive);
+                physicsLspDir = Path.GetDirectoryName(foundLspInArchive);
             }
             else
             {
                 string foundRbzSource = Directory.GetFiles(extractSourceDir, "physics.rbz", SearchOption.AllDirectories).FirstOrDefault();
                 if (foundRbzSource != null)
                 {
-                    tempPhysicsLsp = Path.Combine(tempExt, "extracted_base_physics");
-                    Directory.CreateDirectory(tempPhysicsLsp);
+                    physicsLspDir = Path.Combine(tempExt, "extracted_base_physics");
+                    Directory.CreateDirectory(physicsLspDir);
                     using (ZipArchive sourceRbzZip = ZipFile.OpenRead(foundRbzSource))
                     {
                         foreach (var entry in sourceRbzZip.Entries)
@@ -160,7 +160,7 @@ UseFog = true".TrimStart();
                                 string ext = Path.GetExtension(entry.Name).ToLower();
                                 if (ext == ".lsp" || ext == ".dat")
                                 {
-                                    entry.ExtractToFile(Path.Combine(tempPhysicsLsp, entry.Name), true);
+                                    entry.ExtractToFile(Path.Combine(physicsLspDir, entry.Name), true);
                                 }
                             }
                         }
@@ -168,12 +168,12 @@ UseFog = true".TrimStart();
                 }
             }
 
-            if (tempPhysicsLsp == null || !Directory.GetFiles(tempPhysicsLsp, "physics.lsp").Any())
+            if (physicsLspDir == null || !Directory.GetFiles(physicsLspDir, "physics.lsp").Any())
             {
                 throw new Exception(T("ExcMissingPhysicsLsp", "V archivu chybí základní soubor 'physics.lsp' s fyzikou."));
             }
 
-            Dispatcher.Invoke(() => UpdateUI(CountLocalMods()));
+            Dispatcher.Invoke(() => ShowPluginCount(CountLocalMods()));
 
             string mainRbzPath = Path.Combine(currentGamePath, "physics.rbz");
             
@@ -186,7 +186,7 @@ UseFog = true".TrimStart();
             {
                 using (ZipArchive mainZip = new ZipArchive(fs, ZipArchiveMode.Update))
                 {
-                    var filesToInject = Directory.GetFiles(tempPhysicsLsp, "*.*", SearchOption.TopDirectoryOnly);
+                    var filesToInject = Directory.GetFiles(physicsLspDir, "*.*", SearchOption.TopDirectoryOnly);
                     foreach (var filePath in filesToInject)
                     {
                         string fName = Path.GetFileName(filePath).ToLower();
@@ -227,7 +227,7 @@ UseFog = true".TrimStart();
         { 
             if (File.Exists(tempZip)) try { File.Delete(tempZip); } catch { }
             if (Directory.Exists(tempExt)) try { Directory.Delete(tempExt, true); } catch { }
-            if (FindName("InlineProgressArea") is System.Windows.Controls.Border border0) border0.Visibility = Visibility.Collapsed; 
+            if (FindName("InlineProgressArea") is System.Windows.Controls.Border border) border.Visibility = Visibility.Collapsed; 
         }
     }
 
@@ -249,7 +249,7 @@ UseFog = true".TrimStart();
 
             Dispatcher.Invoke(() => 
             { 
-                if (FindName("TxtProgressStatus") is TextBlock txt0) txt0.Text = T("TxtExtractingInstallPackage", "Rozbaluji instalační balíček..."); 
+                if (FindName("TxtProgressStatus") is TextBlock txt) txt.Text = T("TxtExtractingInstallPackage", "Rozbaluji instalační balíček..."); 
             });
 
             Directory.CreateDirectory(extractDir);

@@ -105,8 +105,8 @@ namespace TalneRo
             var trackVm = (sender as Button)?.DataContext as TrackViewModel;
             if (trackVm == null) return;
 
-            var rbrApiItem = trackVm.ApiItem.Files?.FirstOrDefault(f => !string.IsNullOrEmpty(f.UrlLauncher));
-            var urlLauncher = rbrApiItem?.UrlLauncher?.Trim();
+            var launcherFile = trackVm.ApiItem.Files?.FirstOrDefault(f => !string.IsNullOrEmpty(f.UrlLauncher));
+            var urlLauncher = launcherFile?.UrlLauncher?.Trim();
 
             // DETEKCE BALÍČKU PODLE URL====================================================================
             var sharedUrlLower = urlLauncher?.ToLower();
@@ -157,21 +157,20 @@ namespace TalneRo
                     // written back.
                     string iniContent = File.Exists(localTracksIniPath) ? File.ReadAllText(localTracksIniPath, Encoding.Default) : "";
 
-                    foreach (var relPack in relatedTracks)
+                    foreach (var relatedTrack in relatedTracks)
                     {
-                        // KLÍČOVÉ PŘEVEDENÍ NA PŘESNÉ ČÍSLO ID (např. "30")
-                        int rzNumericId = relPack.ApiItem.Id; 
-                        string finalSubString = rzNumericId.ToString();
+                        // Číslo ID tratě (např. "30")
+                        string trackId = relatedTrack.ApiItem.Id.ToString();
                         
-                        // KLÍČOVÉ: Sekce v tracks.ini se jmenuje [Map30]
-                        string expectedSectionName = "[Map" + finalSubString + "]";
+                        // Sekce v tracks.ini se jmenuje [Map30]
+                        string expectedSectionName = "[Map" + trackId + "]";
 
                         try
                         {
                             if (Directory.Exists(mapsPath))
                             {
                                 // Musíme mazat výhradně soubory začínající prefixem "track-" plus číslem trasy
-                                string expectedFilePrefix = "track-" + finalSubString;
+                                string expectedFilePrefix = "track-" + trackId;
 
                                 // The wildcard "track-30*" also matches "track-300" and similar
                                 // names, so each hit is checked again below before anything is
@@ -209,7 +208,7 @@ namespace TalneRo
 
                         // An empty version is stored for every removed track in the pack, not only
                         // the clicked one.
-                        SaveTrackVersion(relPack.ApiItem.Id, "");
+                        SaveTrackVersion(relatedTrack.ApiItem.Id, "");
                     }
 
                     // If removing the sections leaves nothing, the file is written empty.
@@ -232,7 +231,7 @@ namespace TalneRo
                 }
             }
 
-            await InstallTrackAsync(trackVm, rbrApiItem, urlLauncher, relatedTracks);
+            await InstallTrackAsync(trackVm, launcherFile, urlLauncher, relatedTracks);
         }
 
         /// <summary>
@@ -246,10 +245,10 @@ namespace TalneRo
                 : new List<TrackViewModel> { trackVm };
         }
 
-        private async Task InstallTrackAsync(TrackViewModel trackVm, RbrApiFile rbrApiItem, string urlLauncher, List<TrackViewModel> relatedTracks)
+        private async Task InstallTrackAsync(TrackViewModel trackVm, RbrApiFile launcherFile, string urlLauncher, List<TrackViewModel> relatedTracks)
         {
             // STAŽENÍ INSTALACE==================================================================================
-            if (rbrApiItem == null || string.IsNullOrEmpty(urlLauncher))
+            if (launcherFile == null || string.IsNullOrEmpty(urlLauncher))
             {
                 CustomMessageBox.Show(T("MsgNoArchive", "Trať zatím nemá v API instalační archiv."), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -294,12 +293,12 @@ namespace TalneRo
                 UpdateLocalTracksIni(tempExtractPath, currentGamePath);
                 SafeDeleteDirectory(tempExtractPath);
 
-                foreach (var relPack in relatedTracks)
+                foreach (var relatedTrack in relatedTracks)
                 {
                     // First cannot fail here. Every related track matched the shared URL, and in
-                    // the single-track case rbrApiItem was checked non-null above.
-                    var primaryFile = relPack.ApiItem.Files.First(f => !string.IsNullOrEmpty(f.UrlLauncher));
-                    SaveTrackVersion(relPack.ApiItem.Id, GetVersionToSave(primaryFile));
+                    // the single-track case launcherFile was checked non-null above.
+                    var primaryFile = relatedTrack.ApiItem.Files.First(f => !string.IsNullOrEmpty(f.UrlLauncher));
+                    SaveTrackVersion(relatedTrack.ApiItem.Id, GetVersionToSave(primaryFile));
                 }
                 
                 Dispatcher.Invoke(() => CustomMessageBox.Show(T("MsgTracksProcessed", "Vše úspěšně zpracováno!"), T("MsgDone", "Hotovo"), MessageBoxButton.OK, MessageBoxImage.Information));
@@ -338,10 +337,7 @@ namespace TalneRo
             // when the server gives no version string.
             if (primaryFile.Date > 0)
             {
-                DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                dt = dt.AddSeconds(primaryFile.Date);
-                dt = dt.ToLocalTime();
-                fallbackDate = dt.ToString("yyyy-MM-dd");
+                fallbackDate = DateTime.UnixEpoch.AddSeconds(primaryFile.Date).ToLocalTime().ToString("yyyy-MM-dd");
             }
             if (string.IsNullOrEmpty(exactServerVersion) && !string.IsNullOrEmpty(fallbackDate)) exactServerVersion = fallbackDate;
             return exactServerVersion;
@@ -354,10 +350,10 @@ namespace TalneRo
                 CustomMessageBox.Show(T("MsgSetPathFirst", "Nejdřív nastav cestu ke hře v záložce Začínáme!"), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            var exePath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
+            var rbriniPath = Path.Combine(currentGamePath, "RichardBurnsRally.ini");
             // The game's ini must already exist. Settings are only written into an existing file,
             // never into a new one.
-            if (!File.Exists(exePath))
+            if (!File.Exists(rbriniPath))
             {
                 CustomMessageBox.Show(T("MsgRbrIniNotFound", "Soubor RichardBurnsRally.ini nebyl nalezen."), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -373,8 +369,8 @@ namespace TalneRo
                     var parts = resSel.Content.ToString()?.Split('x');
                     if (parts != null && parts.Length == 2)
                     {
-                        saved &= WriteIni("Settings", "XRes", parts[0], exePath);
-                        saved &= WriteIni("Settings", "YRes", parts[1], exePath);
+                        saved &= WriteIni("Settings", "XRes", parts[0], rbriniPath);
+                        saved &= WriteIni("Settings", "YRes", parts[1], rbriniPath);
                     }
                 }
 
@@ -386,27 +382,27 @@ namespace TalneRo
                     // ScreenMode is 0 only when windowed.
                     if (cmbWindowMode.SelectedIndex == 0)
                     {
-                        saved &= WriteIni("Settings", "Fullscreen", "true", exePath);
-                        saved &= WriteIni("NGP", "fullscreenWindow", "0", exePath);
-                        saved &= WriteIni("Settings", "ScreenMode", "1", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "true", rbriniPath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "0", rbriniPath);
+                        saved &= WriteIni("Settings", "ScreenMode", "1", rbriniPath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 1)
                     {
-                        saved &= WriteIni("Settings", "Fullscreen", "false", exePath);
-                        saved &= WriteIni("NGP", "fullscreenWindow", "0", exePath);
-                        saved &= WriteIni("Settings", "ScreenMode", "0", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "false", rbriniPath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "0", rbriniPath);
+                        saved &= WriteIni("Settings", "ScreenMode", "0", rbriniPath);
                     }
                     else if (cmbWindowMode.SelectedIndex == 2)
                     {
-                        saved &= WriteIni("Settings", "Fullscreen", "false", exePath);
-                        saved &= WriteIni("NGP", "fullscreenWindow", "1", exePath);
-                        saved &= WriteIni("Settings", "ScreenMode", "1", exePath);
+                        saved &= WriteIni("Settings", "Fullscreen", "false", rbriniPath);
+                        saved &= WriteIni("NGP", "fullscreenWindow", "1", rbriniPath);
+                        saved &= WriteIni("Settings", "ScreenMode", "1", rbriniPath);
                     }
                 }
 
                 var cmbRenderQuality = FindName("CmbRenderQuality") as ComboBox;
                 if (cmbRenderQuality != null)
-                    saved &= WriteIni("Settings", "RenderQuality", cmbRenderQuality.SelectedIndex == 1 ? "low" : "high", exePath);
+                    saved &= WriteIni("Settings", "RenderQuality", cmbRenderQuality.SelectedIndex == 1 ? "low" : "high", rbriniPath);
 
                 var cmbParticleQuality = FindName("CmbParticleQuality") as ComboBox;
                 if (cmbParticleQuality != null)
@@ -415,16 +411,16 @@ namespace TalneRo
                     // Index 1 is low, 2 is off, and anything else is high.
                     if (cmbParticleQuality.SelectedIndex == 1) val = "low";
                     else if (cmbParticleQuality.SelectedIndex == 2) val = "off";
-                    saved &= WriteIni("Settings", "ParticleQuality", val, exePath);
+                    saved &= WriteIni("Settings", "ParticleQuality", val, rbriniPath);
                 }
 
                 var chkReflections = FindName("ChkReflections") as CheckBox;
                 if (chkReflections != null)
-                    saved &= WriteIni("Settings", "UseCubicEnvironmentMaps", chkReflections.IsChecked == true ? "true" : "false", exePath);
+                    saved &= WriteIni("Settings", "UseCubicEnvironmentMaps", chkReflections.IsChecked == true ? "true" : "false", rbriniPath);
 
                 var chkCarShadows = FindName("ChkCarShadows") as CheckBox;
                 if (chkCarShadows != null)
-                    saved &= WriteIni("Settings", "RenderCarShadow", chkCarShadows.IsChecked == true ? "true" : "false", exePath);
+                    saved &= WriteIni("Settings", "RenderCarShadow", chkCarShadows.IsChecked == true ? "true" : "false", rbriniPath);
 
                 // A missing combo box counts as index 0, so the wrapper is still applied with
                 // defaults.
@@ -439,25 +435,25 @@ namespace TalneRo
                 bool showSoftwareFps = (selectedApi == 0) && showHud;
 
                 // Audio values are forced on every save, whatever the user picked elsewhere.
-                saved &= WriteIni("Settings", "UseSoftwareAudio", "true", exePath);
-                saved &= WriteIni("Settings", "UseEAX", "false", exePath);
-                saved &= WriteIni("Settings", "ShowFPS", showSoftwareFps ? "true" : "false", exePath);
+                saved &= WriteIni("Settings", "UseSoftwareAudio", "true", rbriniPath);
+                saved &= WriteIni("Settings", "UseEAX", "false", rbriniPath);
+                saved &= WriteIni("Settings", "ShowFPS", showSoftwareFps ? "true" : "false", rbriniPath);
 
-                saved &= WriteIni("NGP", "vSyncActive", vSyncVal ? "1" : "0", exePath);
+                saved &= WriteIni("NGP", "vSyncActive", vSyncVal ? "1" : "0", rbriniPath);
 
                 // These choices go to the launcher's own ini, not the game's, so the dialog can
                 // show them again later.
-                var regPath = Path.GetFullPath(iniConfigPath);
-                WriteIni("Graphics", "API", selectedApi.ToString(), regPath);
-                WriteIni("Graphics", "AA", selectedAa.ToString(), regPath);
-                WriteIni("Graphics", "VulkanVersion", selectedVulkanVersion.ToString(), regPath);
-                WriteIni("Graphics", "ShowHUD", showHud ? "true" : "false", regPath);
+                var fullIni = Path.GetFullPath(iniConfigPath);
+                WriteIni("Graphics", "API", selectedApi.ToString(), fullIni);
+                WriteIni("Graphics", "AA", selectedAa.ToString(), fullIni);
+                WriteIni("Graphics", "VulkanVersion", selectedVulkanVersion.ToString(), fullIni);
+                WriteIni("Graphics", "ShowHUD", showHud ? "true" : "false", fullIni);
 
                 // The wrapper is applied after both ini files are written. If it throws, the ini
                 // changes stay saved and only the error is shown.
                 await ApplyGraphicsWrapperAsync(selectedApi, selectedAa, selectedVulkanVersion, showHud);
 
-                if (!saved) throw new IOException(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), exePath));
+                if (!saved) throw new IOException(string.Format(T("MsgWriteError", "Chyba při zápisu: {0}"), rbriniPath));
                 CustomMessageBox.Show(T("MsgGraphicsSaved", "Nastavení grafiky bylo úspěšně uloženo!"), T("TitleSaved", "Uloženo"), MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)

@@ -254,12 +254,12 @@ namespace TalneRo
         private void SetNgpHeadGasketDurability()
         {
             if (string.IsNullOrEmpty(currentGamePath)) return;
-            string ngpInfoPath = System.IO.Path.Combine(currentGamePath, "richardburnsrally.ini");
-            if (File.Exists(ngpInfoPath))
+            string rbriniPath = System.IO.Path.Combine(currentGamePath, "richardburnsrally.ini");
+            if (File.Exists(rbriniPath))
             {
                 // Sets headGasketDurability in the NGP section only when the game ini already
                 // exists.
-                WritePrivateProfileString("NGP", "headGasketDurability", "10", ngpInfoPath);
+                WritePrivateProfileString("NGP", "headGasketDurability", "10", rbriniPath);
             }
         }
 
