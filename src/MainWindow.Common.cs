@@ -375,7 +375,7 @@ namespace TalneRo
             }
         }
 
-        // --- POSTUP 1: NASTAVENÍ CESTY HRY A NAČTENÍ OBSAHU ---
+        // --- NASTAVENÍ CESTY HRY A NAČTENÍ OBSAHU ---
         private async void BtnBrowseFolder_Click(object? sender, RoutedEventArgs e)
         {
             var dialog = new Microsoft.Win32.OpenFolderDialog { Title = T("TitleSelectGameFolder", "Vyber hlavní složku s hrou Richard Burns Rally") };
@@ -472,7 +472,7 @@ namespace TalneRo
             else CustomMessageBox.Show(T("MsgExeNotFound", "Nenalezeno! Zkontroluj cestu v kroku 1."), T("MsgError", "Chyba"), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
-        // --- POSTUP 3: LOGIN SERVISU A OVLÁDÁNÍ PASSWORD ---
+        // --- LOGIN SERVISU A OVLÁDÁNÍ PASSWORD ---
         private void LoadCredentials()
         {
             if (string.IsNullOrEmpty(currentGamePath)) return;
@@ -532,7 +532,7 @@ namespace TalneRo
             }
         }
 
-        // --- POSTUP 4 A 5: AUTOMATICKÁ AKTUALIZACE Z WEBU A OBSLUHA WEBOVÝCH ODKAZŮ ---
+        // --- AUTOMATICKÁ AKTUALIZACE Z WEBU A OBSLUHA WEBOVÝCH ODKAZŮ ---
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
             try

@@ -5,7 +5,7 @@ namespace TalneRo;
 public partial class MainWindow : Window
 {
     // =====================================================================
-    // WYG NIGHT (JĄDRO)
+    // SOLVEZA NIGHT SETTINGS
     // =====================================================================
     private void ApplySolvezaNightSettings()
     {
@@ -342,7 +342,7 @@ UseFog = true".TrimStart();
 
             Directory.CreateDirectory(Path.GetDirectoryName(destFile));
             File.Copy(file, destFile, true);
-            try { File.Delete(file); } catch { } // Czyścimy po sobie (zabezpieczenie 1)
+            try { File.Delete(file); } catch { } // Czyścimy po sobie
         }
     }
 

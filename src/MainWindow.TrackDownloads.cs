@@ -38,7 +38,7 @@ namespace TalneRo
                 return;
             }
 
-            // 1. SEKCE: SESKUPENÍ TRATÍ PODLE SDÍLENÝCH ARCHIVŮ
+            // SESKUPENÍ TRATÍ PODLE SDÍLENÝCH ARCHIVŮ
             var groupedTracks = missingTracks
                 .Where(t => t.ApiItem?.Files != null && t.ApiItem.Files.Any(f => !string.IsNullOrEmpty(f.UrlLauncher)))
                 .GroupBy(t => t.ApiItem.Files.First(f => !string.IsNullOrEmpty(f.UrlLauncher)).UrlLauncher.Trim().ToLower())
@@ -63,7 +63,7 @@ namespace TalneRo
 
             if (confirmResult != MessageBoxResult.Yes) return;
 
-            // 2. NASTAVENÍ PROSTŘEDÍ A VIZUÁLNÍ PRVKY
+            // NASTAVENÍ PROSTŘEDÍ A VIZUÁLNÍ PRVKY
             if (sender is Button btn) btn.IsEnabled = false;
 
             var progressArea = FindName("InlineProgressArea") as Border;
@@ -155,7 +155,7 @@ namespace TalneRo
                     }
                     finally
                     {
-                        // SAFETY: Okamžité smazání 7z archivu po zpracování nebo chybě
+                        // Okamžité smazání 7z archivu po zpracování nebo chybě
                         if (File.Exists(tempArchive)) { try { File.Delete(tempArchive); } catch { } }
                         SafeDeleteDirectory(tempExtractDir);
                     }
